@@ -172,7 +172,7 @@ namespace plugins
                 {
                     nInfNfse.ValoresNfse.ValorLiquidoNfse -= envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCofins;
                 }
-                if (envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorIssSpecified)
+                if (envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInssSpecified)
                 {
                     nInfNfse.ValoresNfse.ValorLiquidoNfse -= envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInss;
                 }
@@ -446,11 +446,10 @@ namespace plugins
             {
                 // Wraps the stored tcInfNfse text by swapping its declaration and root tag for
                 // InfNfse and stripping the inner default namespace, so the elements take the
-                // ABRASF namespace of the wrapper. This is plain text replacement: if the stored
-                // declaration or root attributes differ at all, the first Replace does nothing and
-                // the output holds a second XML declaration.
+                // ABRASF namespace of the wrapper. This is plain text replacement of the root tag
+                // in either order of its xsi and xsd declarations (Mono writes xsd first).
                 resposta = "<?xml version=\"1.0\"?><ConsultarNfseFaixaResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse>" +
-                        dados.xmlNfse.Replace("<?xml version=\"1.0\"?><tcInfNfse xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">", "<InfNfse>").Replace("</tcInfNfse>", "</InfNfse>").Replace(" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "")
+                        dados.xmlNfse.Replace("<?xml version=\"1.0\"?><tcInfNfse xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">", "<InfNfse>").Replace("<?xml version=\"1.0\"?><tcInfNfse xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">", "<InfNfse>").Replace("</tcInfNfse>", "</InfNfse>").Replace(" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"", "")
                 + "</Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>";
             }
             else
