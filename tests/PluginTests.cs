@@ -81,6 +81,16 @@ namespace tests
             return Envia(envio, out resposta);
         }
 
+        private string Cancela(int nota, string senha)
+        {
+            BeltaroCancelarNfseEnvio cancela = Amostra<BeltaroCancelarNfseEnvio>("cancelar.xml");
+            cancela.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = nota.ToString();
+            cancela.Credenciais.Senha = senha;
+            string resposta = null;
+            plugin.BeltaroCancelarNfse(cancela, url, null, ref resposta);
+            return resposta;
+        }
+
         [Fact]
         public void VersaoERetornaURLs()
         {
@@ -169,10 +179,7 @@ namespace tests
         public void CancelarNfseCancelaANota()
         {
             int nota = Envia(Amostra<BeltaroEnviarLoteRpsEnvio>("enviar.xml"));
-            BeltaroCancelarNfseEnvio cancela = Amostra<BeltaroCancelarNfseEnvio>("cancelar.xml");
-            cancela.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = nota.ToString();
-            string resposta = null;
-            plugin.BeltaroCancelarNfse(cancela, url, null, ref resposta);
+            string resposta = Cancela(nota, "segredo123");
             Assert.Equal(nota.ToString(), XDocument.Parse(resposta).Descendants(ns + "RetCancelamento").Descendants(ns + "Numero").Single().Value);
             Assert.True(sigiss.Program.Notas[nota].Cancelada);
         }
@@ -211,11 +218,7 @@ namespace tests
         public void CancelamentoRecusadoDevolveOsErros()
         {
             int nota = Envia(Amostra<BeltaroEnviarLoteRpsEnvio>("enviar.xml"));
-            BeltaroCancelarNfseEnvio cancela = Amostra<BeltaroCancelarNfseEnvio>("cancelar.xml");
-            cancela.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = nota.ToString();
-            cancela.Credenciais.Senha = "outra";
-            string resposta = null;
-            plugin.BeltaroCancelarNfse(cancela, url, null, ref resposta);
+            string resposta = Cancela(nota, "outra");
             Assert.Equal("E21", XDocument.Parse(resposta).Descendants(ns + "ListaMensagemRetorno").Descendants(ns + "Codigo").Single().Value);
             Assert.False(sigiss.Program.Notas[nota].Cancelada);
         }
@@ -232,11 +235,7 @@ namespace tests
         [Fact]
         public void SenhaFicaForaDoLog()
         {
-            int nota = Envia(Amostra<BeltaroEnviarLoteRpsEnvio>("enviar.xml"));
-            BeltaroCancelarNfseEnvio cancela = Amostra<BeltaroCancelarNfseEnvio>("cancelar.xml");
-            cancela.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = nota.ToString();
-            string resposta = null;
-            plugin.BeltaroCancelarNfse(cancela, url, null, ref resposta);
+            Cancela(Envia(Amostra<BeltaroEnviarLoteRpsEnvio>("enviar.xml")), "segredo123");
             string log = File.ReadAllText("nfse.log");
             Assert.DoesNotContain("segredo123", log);
             Assert.Equal(2, log.Split(new[] { "****" }, StringSplitOptions.None).Length - 1);

@@ -69,15 +69,12 @@ namespace sigiss
                 campos[campo.LocalName] = campo.InnerText;
             List<string[]> erros = new List<string[]>();
             Nota nota;
-            lock (Notas)
-            {
-                if (operacao.LocalName == "GerarNota")
-                    nota = GerarNota(campos, erros);
-                else if (operacao.LocalName == "CancelarNota")
-                    nota = CancelarNota(campos, erros);
-                else
-                    throw new InvalidOperationException("operacao desconhecida: " + operacao.LocalName);
-            }
+            if (operacao.LocalName == "GerarNota")
+                nota = GerarNota(campos, erros);
+            else if (operacao.LocalName == "CancelarNota")
+                nota = CancelarNota(campos, erros);
+            else
+                throw new InvalidOperationException("operacao desconhecida: " + operacao.LocalName);
             StringBuilder resp = new StringBuilder("<" + operacao.LocalName + "Response xmlns=\"urn:sigiss_ws\"><RetornoNota>");
             resp.Append("<Resultado>" + (erros.Count == 0 ? 1 : 0) + "</Resultado>");
             resp.Append("<Nota>" + (erros.Count == 0 ? nota.Numero : 0) + "</Nota>");
