@@ -107,7 +107,7 @@ namespace plugins
             resposta = System.Text.Encoding.UTF8.GetString(sbb);
 
             // salva o retorno para poder ser consultado depois
-            string chave = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote);
+            string chave = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
             // Every result other than 1 is treated as a failure and saved with the error XML. That
             // XML is only built when Resultado is 0.
             if (retornoNota.Resultado != 1)
@@ -271,12 +271,12 @@ namespace plugins
             sr.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
             sr.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
             // Written in the format that CarregaDados parses with ParseExact.
-            sr.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("dd/MM/yyyy HH:mm:ss"));
+            sr.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
             // The query methods read a stored "0" here as a submission with no note.
             sr.WriteLine(respPlugin.Nota);
             sr.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorServicos.ToString());
             sr.WriteLine(respPlugin.autenticidade);
-            sr.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"));
+            sr.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
             // An empty line is always written in place of a missing NFS-e, so the error XML is
             // always the tenth line.
             if (xmlNfse != null)
@@ -531,7 +531,7 @@ namespace plugins
             sbb = new byte[st.Length];
             st.Read(sbb, 0, (int)st.Length);
             resposta = System.Text.Encoding.UTF8.GetString(sbb);
-            Log.WriteLine("RESPOSTA convertida\r\n" + retorno);
+            Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
         }
 
 //////////////////////////////////////////////////////////////////////////////////
@@ -685,7 +685,7 @@ namespace plugins
                         // the error text itself.
                         string erroCorrecao =  erro.DescricaoProcesso != null && !erro.DescricaoProcesso.Equals("") ? erro.DescricaoProcesso : erro.DescricaoErro;
                         // Codes are "E" plus the service id, e.g. id 12 gives "E12".
-                        consultarLote = consultarLote + "<MensagemRetorno><Codigo>E" + erro.id + "</Codigo><Mensagem>"+ erro.DescricaoErro+"</Mensagem><Correcao>"+erroCorrecao + "</Correcao></MensagemRetorno>";
+                        consultarLote = consultarLote + "<MensagemRetorno><Codigo>E" + erro.id + "</Codigo><Mensagem>"+ System.Security.SecurityElement.Escape(erro.DescricaoErro)+"</Mensagem><Correcao>"+System.Security.SecurityElement.Escape(erroCorrecao) + "</Correcao></MensagemRetorno>";
                 }
                 consultarLote = consultarLote + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
             }

@@ -116,12 +116,15 @@ namespace tests
         [Fact]
         public void EnviarLoteRpsSincronoRespondeComOLote()
         {
+            // lote com zeros a esquerda: o protocolo devolvido os mantem
+            BeltaroEnviarLoteRpsEnvio envio = Amostra<BeltaroEnviarLoteRpsEnvio>("enviar.xml");
+            envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote = "0001";
             string resposta = null;
-            plugin.BeltaroEnviarLoteRpsSincrono(Amostra<BeltaroEnviarLoteRpsEnvio>("enviar.xml"), url, null, 1, 0, ref resposta);
+            plugin.BeltaroEnviarLoteRpsSincrono(envio, url, null, 1, 0, ref resposta);
             XElement raiz = XDocument.Parse(resposta).Root;
             Assert.Equal(ns + "ConsultarLoteRpsResposta", raiz.Name);
             Assert.Equal("4", raiz.Element(ns + "Situacao").Value);
-            Assert.Equal(File.ReadAllLines("lotes/11222333000181.1")[4], raiz.Descendants(ns + "InfNfse").Single().Element(ns + "Numero").Value);
+            Assert.Equal(File.ReadAllLines("lotes/11222333000181.0001")[4], raiz.Descendants(ns + "InfNfse").Single().Element(ns + "Numero").Value);
         }
 
         [Fact]
