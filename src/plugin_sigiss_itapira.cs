@@ -155,7 +155,6 @@ namespace plugins
                 nInfNfse.ValoresNfse.BaseCalculoSpecified = true;
                 nInfNfse.ValoresNfse.ValorIss = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorIss;
                 nInfNfse.ValoresNfse.ValorIssSpecified = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorIssSpecified;
-                nInfNfse.ValoresNfse.ValorLiquidoNfse = 0;
                 // Net value is the service value, less ISS when IssRetido is 1, less each
                 // specified retention and both discounts. Example: 1000 with retained ISS 50 and
                 // PIS 6.50 gives 943.50.
@@ -309,12 +308,6 @@ namespace plugins
                 env.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal;
                 env.ConsultarLoteRpsEnvio.Protocolo = envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
                 BeltaroConsultarLoteRps(env, url, certificado, ref resposta);
-            }
-            else
-            {
-                ConsultarLoteRpsResposta x = new ConsultarLoteRpsResposta();
-                x.Situacao = 3;
-                x.Item = respEnvio.Items[0];
             }
         }
 
