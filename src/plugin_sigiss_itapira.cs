@@ -260,34 +260,34 @@ namespace plugins
         }
 
         // guarda dados para as consultas
-        private void GravaDados(string chave, BeltaroEnviarLoteRpsEnvio envio, tcRetornoNota respPlugin, string xmlNfse, string consultaLoteRpsResposta)
+        private void GravaDados(string chave, BeltaroEnviarLoteRpsEnvio envio, tcRetornoNota retornoNota, string xmlNfse, string consultaLoteRpsResposta)
         {
             // StreamWriter overwrites any existing file, so sending the same lot or RPS again
             // replaces what was saved before.
-            StreamWriter sr = new StreamWriter(CaminhoLote(chave));
+            StreamWriter sw = new StreamWriter(CaminhoLote(chave));
             // Int64.Parse stores the RPS number without leading zeros.
-            sr.WriteLine(Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
-            sr.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
-            sr.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
+            sw.WriteLine(Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
+            sw.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
+            sw.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
             // Written in the format that CarregaDados parses with ParseExact.
-            sr.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
+            sw.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
             // The query methods read a stored "0" here as a submission with no note.
-            sr.WriteLine(respPlugin.Nota);
-            sr.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorServicos.ToString());
-            sr.WriteLine(respPlugin.autenticidade);
-            sr.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
+            sw.WriteLine(retornoNota.Nota);
+            sw.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorServicos.ToString());
+            sw.WriteLine(retornoNota.autenticidade);
+            sw.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
             // An empty line is always written in place of a missing NFS-e, so the error XML is
             // always the tenth line.
             if (xmlNfse != null)
-                sr.WriteLine(xmlNfse);
+                sw.WriteLine(xmlNfse);
             else
-                sr.WriteLine("");
+                sw.WriteLine("");
             // On success no tenth line is written and CarregaDados leaves xmlConsultarLoteErros
             // null. When Resultado is neither 0 nor 1, consultarLote is "" and an empty tenth line
             // is written.
             if (consultaLoteRpsResposta != null)
-                sr.WriteLine(consultaLoteRpsResposta);
-            sr.Close();
+                sw.WriteLine(consultaLoteRpsResposta);
+            sw.Close();
         }
 
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
@@ -691,12 +691,12 @@ namespace plugins
             sigiss.ccm = Int32.Parse(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal);
             sigiss.cnpj = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             sigiss.senha = orig.Credenciais.Senha;
-            string numIni = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
+            string numero = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             // Same trimming rule as the NFS-e range query: more than 11 characters drops the first
             // four before Int32.Parse.
-            if (numIni.Length > 11)
-                numIni = numIni.Substring(4);
-            sigiss.nota = Int32.Parse(numIni);
+            if (numero.Length > 11)
+                numero = numero.Substring(4);
+            sigiss.nota = Int32.Parse(numero);
             // The cancellation reason is sent as the cancellation code in text form.
             sigiss.motivo = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento.ToString();
             return sigiss;
